@@ -174,11 +174,11 @@ namespace RansomLC
                 if (sceneName == "SampleSceneRelay") return;
 
                 // The indexer throws if the current planet was never registered.
-                var config = RansomNetworkManager.Instance.MoonConfigs[__instance.currentLevel.PlanetName];
+                var config = RansomNetworkManager.Instance.moonUsables[__instance.currentLevel.PlanetName];
 
                 if (config != null)
                 {
-                    if (config.Rarity.Value == 1)
+                    if (config.rarity == 1)
                     {
                         RansomHandler.Instance.isEnabled = true;
                         return;
@@ -187,21 +187,21 @@ namespace RansomLC
                     {
                         // The integer Random.Range excludes its maximum, so this picks from 1 to
                         // Rarity. The result is 1 with chance 1/Rarity.
-                        if (Random.Range(1, config.Rarity.Value + 1) == 1) RansomHandler.Instance.isEnabled = true;
+                        if (Random.Range(1, config.rarity + 1) == 1) RansomHandler.Instance.isEnabled = true;
                         else RansomHandler.Instance.isEnabled = false;
                         return;
                     }
                 }
                 else
                 {
-                    if (defaultRarity.Value == 1)
+                    if (RansomNetworkManager.Instance.defaultRarity == 1)
                     {
                         RansomHandler.Instance.isEnabled = true;
                         return;
                     }
                     else
                     {
-                        if (Random.Range(1, defaultRarity.Value + 1) == 1) RansomHandler.Instance.isEnabled = true;
+                        if (Random.Range(1, RansomNetworkManager.Instance.defaultRarity + 1) == 1) RansomHandler.Instance.isEnabled = true;
                         else RansomHandler.Instance.isEnabled = false;
                         return;
                     }

@@ -18,8 +18,10 @@ API.OnRansomNotPaid.AddListener(() => Say("API event: OnRansomNotPaid"));
 
 void ShowGame()
 {
+    World.Run(World.FrameTime);
     var coins = world.Coins();
-    Say($"{coins.Length} coins spawned, worth {coins.Sum(c => c.value)} in all; {handler.collectedText.text} to pay, {handler.timeLeft.text} left");
+    Say($"{coins.Length} coins spawned, worth {coins.Sum(c => c.value)} in all, {coins.Count(c => c.scan.gameObject.activeInHierarchy)} with a scan node shown; "
+        + $"{handler.collectedText.text} to pay, {handler.timeLeft.text} left");
     Say($"Lights: {world.map.allPoweredLights[0].color} at {world.map.allPoweredLights[0].colorTemperature} K");
 }
 
@@ -62,7 +64,7 @@ World.RunUntil(() => handler.isDuringGame);
 ShowGame();
 while (handler.isDuringGame)
 {
-    World.Run(10);
     Say($"Countdown: {handler.timeLeft.text}");
+    World.Run(10);
 }
 ShowPlayer();

@@ -320,7 +320,9 @@ namespace UnityEngine
     {
         static System.Random random = new();
         public static void InitState(int seed) => random = new System.Random(seed);
-        public static int Range(int minInclusive, int maxExclusive) => maxExclusive > minInclusive ? random.Next(minInclusive, maxExclusive) : minInclusive;
+        // A minimum above the maximum is swapped, as the engine does.
+        public static int Range(int minInclusive, int maxExclusive)
+            => minInclusive == maxExclusive ? minInclusive : random.Next(Math.Min(minInclusive, maxExclusive), Math.Max(minInclusive, maxExclusive));
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)random.NextDouble() * (maxInclusive - minInclusive);
     }
 

@@ -52,7 +52,7 @@ public class StartTests
     public void Config_sync_applies_the_valid_entries_and_skips_the_rest()
     {
         Host.Build();
-        Host.Net.SendConfigsRpc("3|10|20|1.5", "Ridge|4|5|6|1.5;Quarry|2|3;Quarry|x|1|1|1;Depot|9|9|9|9", false, true, 40);
+        Host.Net.SendConfigsRpc("3|10|20|1.5", "Ridge|4|5|6|1.5;Quarry|2|3;Quarry|x|1|1|1;Quarry|2|3|4|x;Depot|9|9|9|9", false, true, 40);
         var ridge = Host.Net.moonUsables["Ridge"];
         var quarry = Host.Net.moonUsables["Quarry"];
         Assert.Equal((4, 5, 6, 1.5f), (ridge.rarity, ridge.cooldownMin, ridge.cooldownMax, ridge.goldMultiplier));

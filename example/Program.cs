@@ -16,18 +16,20 @@ API.OnRansomHack.AddListener(() => Say("API event: OnRansomHack"));
 API.OnRansomPaid.AddListener(() => Say("API event: OnRansomPaid"));
 API.OnRansomNotPaid.AddListener(() => Say("API event: OnRansomNotPaid"));
 
+void ShowLights() => Say($"Lights: {world.map.allPoweredLights[0].color} at {world.map.allPoweredLights[0].colorTemperature} K");
+
 void ShowGame()
 {
     World.Run(World.FrameTime);
     var coins = world.Coins();
     Say($"{coins.Length} coins spawned, worth {coins.Sum(c => c.value)} in all, {coins.Count(c => c.scan.gameObject.activeInHierarchy)} with a scan node shown; "
         + $"{handler.collectedText.text} to pay, {handler.timeLeft.text} left");
-    Say($"Lights: {world.map.allPoweredLights[0].color} at {world.map.allPoweredLights[0].colorTemperature} K");
+    ShowLights();
 }
 
 void ShowPlayer()
 {
-    Say($"Lights: {world.map.allPoweredLights[0].color} at {world.map.allPoweredLights[0].colorTemperature} K");
+    ShowLights();
     Say("Items left: " + string.Join(", ", world.player.ItemSlots.Select((item, slot) => $"slot {slot}: {(item != null ? item.name : "empty")}")));
     Say(world.player.isPlayerDead ? "The player is dead" : $"The player is alive with {world.player.health} health");
 }

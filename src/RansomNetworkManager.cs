@@ -8,6 +8,7 @@ using GameNetcodeStuff;
 using UnityEngine;
 using Unity.Netcode;
 using System.Text;
+using System.Globalization;
 
 
 namespace RansomLC
@@ -62,7 +63,7 @@ namespace RansomLC
                 sb.Append("|");
                 sb.Append(kvp.Value.CooldownMax.Value);
                 sb.Append("|");
-                sb.Append(kvp.Value.GoldMultiplier.Value);
+                sb.Append(kvp.Value.GoldMultiplier.Value.ToString(CultureInfo.InvariantCulture));
             }
             return sb.ToString();
         }
@@ -72,7 +73,7 @@ namespace RansomLC
         {
             if (NetworkManager == null || !NetworkManager.IsListening) return;
 
-            string defaults = $"{defaultRarity}|{defaultCooldownMin}|{defaultCooldownMax}|{defaultGoldMultiplier}";
+            string defaults = FormattableString.Invariant($"{defaultRarity}|{defaultCooldownMin}|{defaultCooldownMax}|{defaultGoldMultiplier}");
 
             // Serialize all moons, get all keys and values
             string data = SerializeMoonConfigs();
@@ -101,7 +102,7 @@ namespace RansomLC
                 if (!int.TryParse(parts[1], out int newRarity)) continue;
                 if (!int.TryParse(parts[2], out int newCooldownMin)) continue;
                 if (!int.TryParse(parts[3], out int newCooldownMax)) continue;
-                if (!float.TryParse(parts[4], out float newGoldMultiplier)) continue;
+                if (!float.TryParse(parts[4], NumberStyles.Float, CultureInfo.InvariantCulture, out float newGoldMultiplier)) continue;
 
                 if (!moonUsables.TryGetValue(key, out var moon))
                 {
@@ -124,7 +125,7 @@ namespace RansomLC
             int.TryParse(defaultValues[0], out int defRarity);
             int.TryParse(defaultValues[1], out int defCooldownMin);
             int.TryParse(defaultValues[2], out int defCooldownMax);
-            float.TryParse(defaultValues[3], out float defGoldMultiplier);
+            float.TryParse(defaultValues[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float defGoldMultiplier);
 
             killsPlayer = kPlayer;
             scanNodes = sNodes;

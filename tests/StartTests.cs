@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
@@ -51,19 +52,27 @@ public class StartTests
     [Fact]
     public void Config_sync_applies_the_valid_entries_and_skips_the_rest()
     {
-        Host.Build();
-        Host.Net.SendConfigsRpc("3|10|20|1.5", "Ridge|4|5|6|1.5;Quarry|2|3;Quarry|x|1|1|1;Quarry|2|3|4|x;Depot|9|9|9|9", false, true, 40);
-        var ridge = Host.Net.moonUsables["Ridge"];
-        var quarry = Host.Net.moonUsables["Quarry"];
-        Assert.Equal((4, 5, 6, 1.5f), (ridge.rarity, ridge.cooldownMin, ridge.cooldownMax, ridge.goldMultiplier));
-        Assert.Equal((1, 50, 100, 2f), (quarry.rarity, quarry.cooldownMin, quarry.cooldownMax, quarry.goldMultiplier));
-        Assert.False(Host.Net.moonUsables.ContainsKey("Depot"));
-        Assert.Equal((3, 10, 20, 1.5f), (Host.Net.defaultRarity, Host.Net.defaultCooldownMin, Host.Net.defaultCooldownMax, Host.Net.defaultGoldMultiplier));
-        Assert.Equal((false, true, 40), (Host.Net.killsPlayer, Host.Net.scanNodes, Host.Net.damageAmount));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Host.BuildWithConfig("[Ridge]\nGold multiplier = 1.5\n");
+            Assert.Equal(1.5f, Host.Net.moonUsables["Ridge"].goldMultiplier);
+            Host.Net.SendConfigsRpc("3|10|20|1.5", "Ridge|4|5|6|1.5;Quarry|2|3;Quarry|x|1|1|1;Quarry|2|3|4|x;Depot|9|9|9|9", false, true, 40);
+            var ridge = Host.Net.moonUsables["Ridge"];
+            var quarry = Host.Net.moonUsables["Quarry"];
+            Assert.Equal((4, 5, 6, 1.5f), (ridge.rarity, ridge.cooldownMin, ridge.cooldownMax, ridge.goldMultiplier));
+            Assert.Equal((1, 50, 100, 2f), (quarry.rarity, quarry.cooldownMin, quarry.cooldownMax, quarry.goldMultiplier));
+            Assert.False(Host.Net.moonUsables.ContainsKey("Depot"));
+            Assert.Equal((3, 10, 20, 1.5f), (Host.Net.defaultRarity, Host.Net.defaultCooldownMin, Host.Net.defaultCooldownMax, Host.Net.defaultGoldMultiplier));
+            Assert.Equal((false, true, 40), (Host.Net.killsPlayer, Host.Net.scanNodes, Host.Net.damageAmount));
 
-        Host.Net.RequestConfigsRpc();
-        Assert.Equal((1, 50, 100, 1f), (ridge.rarity, ridge.cooldownMin, ridge.cooldownMax, ridge.goldMultiplier));
-        Assert.False(Host.Net.killsPlayer);
+            Host.Net.RequestConfigsRpc();
+            Assert.Equal((1, 50, 100, 1.5f), (ridge.rarity, ridge.cooldownMin, ridge.cooldownMax, ridge.goldMultiplier));
+            Assert.Equal(1.5f, Host.Net.defaultGoldMultiplier);
+            Assert.False(Host.Net.killsPlayer);
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]

@@ -173,8 +173,8 @@ namespace RansomLC
                 // Loading this scene does not roll a ransom.
                 if (sceneName == "SampleSceneRelay") return;
 
-                // The indexer throws if the current planet was never registered.
-                var config = RansomNetworkManager.Instance.moonUsables[__instance.currentLevel.PlanetName];
+                // A planet that was never registered gives null, so the default rarity is rolled.
+                var config = RansomNetworkManager.Instance.moonUsables.GetValueOrDefault(__instance.currentLevel.PlanetName);
 
                 if (config != null)
                 {

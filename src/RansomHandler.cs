@@ -80,6 +80,7 @@ namespace RansomLC
             // Reset deposit, time, etc
             time = 78;
             deposited = 0;
+            isDuringAttack = false;
             isDuringGame = false;
 
             // Restore sprintmeter
@@ -207,7 +208,7 @@ namespace RansomLC
                 if (timeJumpscare == -1f)
                 {
                     // A moon with no entry in the config falls back to the default cooldown range.
-                    MoonInstance cfg = RansomNetworkManager.Instance.moonUsables[StartOfRound.Instance.currentLevel.PlanetName];
+                    MoonInstance cfg = RansomNetworkManager.Instance.moonUsables.GetValueOrDefault(StartOfRound.Instance.currentLevel.PlanetName);
                     int min = cfg == null ? RansomNetworkManager.Instance.defaultCooldownMin : cfg.cooldownMin;
                     int max = cfg == null ? RansomNetworkManager.Instance.defaultCooldownMax : cfg.cooldownMax;
                     // If the minimum is greater than the maximum, the delay is pinned to the
@@ -413,9 +414,10 @@ namespace RansomLC
                     deposited = 0;
 
                     int initialAmount = 750;
-                    // Only 65% of the moon's gold multiplier is applied. For example, a multiplier
-                    // of 2 gives 1.65, and 750 × 1.65 = 1237.5, which rounds to 1238 gold.
-                    float scrapMultiplier = 1f + (RansomNetworkManager.Instance.moonUsables[StartOfRound.Instance.currentLevel.PlanetName].goldMultiplier - 1f) * 0.65f;
+                    // Only 65% of the moon's gold multiplier (or the default one, for a moon with no
+                    // entry) is applied. For example, a multiplier of 2 gives 1.65, and
+                    // 750 × 1.65 = 1237.5, which rounds to 1238 gold.
+                    float scrapMultiplier = 1f + ((RansomNetworkManager.Instance.moonUsables.GetValueOrDefault(StartOfRound.Instance.currentLevel.PlanetName)?.goldMultiplier ?? RansomNetworkManager.Instance.defaultGoldMultiplier) - 1f) * 0.65f;
                     int targetAmount = Mathf.RoundToInt(initialAmount * scrapMultiplier);
 
                     HandleSpawningGold(targetAmount);
@@ -555,8 +557,8 @@ namespace RansomLC
                         }
                     }
 
-                    // Handle disable and remove gameobject if item is on the only-item slot
-                    if (slotOnStart == 50 && itemOnlySlot != null)
+                    // Handle disable and remove gameobject on the only-item slot, unless it was held
+                    if (slotOnStart != 50 && itemOnlySlot != null)
                     {
                         HUDManager.Instance.itemOnlySlotIcon.sprite = null;
                         HUDManager.Instance.itemOnlySlotIcon.enabled = false;

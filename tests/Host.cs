@@ -34,10 +34,11 @@ static class Host
         finally { Plugin.config = saved; }
     }
 
-    /// <summary>Lands on a moon whose attack comes after a second, holds a key and runs until the game is on.</summary>
-    public static World Game(int moon = 0)
+    /// <summary>Lands on a moon whose attack comes after a second, holds a key with the given slot held and runs until the game is on.</summary>
+    public static World Game(int moon = 0, int held = 0)
     {
         var world = Build();
+        world.player.currentItemSlot = held;
         var cfg = Net.moonUsables[world.round.levels[moon].PlanetName];
         cfg.cooldownMin = cfg.cooldownMax = 1;
         world.Land(moon);

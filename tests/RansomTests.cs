@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using RansomLC;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
@@ -84,21 +85,37 @@ public class RansomTests
     }
 
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void Not_paying_despawns_the_other_items_and_kills_or_damages_the_player(bool kills)
+    [InlineData(true, 0)]
+    [InlineData(false, 50)]
+    public void Not_paying_despawns_all_but_the_held_item_and_kills_or_damages_the_player(bool kills, int held)
     {
         var notPaid = Host.Counter(API.OnRansomNotPaid);
-        var world = Host.Game();
+        var world = Host.Game(held: held);
+        var ladder = new GameObject("Ladder");
+        ladder.AddComponent<NetworkObject>().Spawn();
+        world.player.ItemOnlySlot = ladder.AddComponent<GrabbableObject>();
         Host.Net.killsPlayer = kills;
         Host.Net.damageAmount = 30;
         Assert.True(World.RunUntil(() => !Host.Handler.isDuringGame, 90));
         Assert.Equal(1, notPaid());
-        Assert.NotNull(world.player.ItemSlots[0]);
+        Assert.Equal((held == 0, held == 50), (world.player.ItemSlots[0] != null, world.player.ItemOnlySlot != null));
         Assert.True(world.player.ItemSlots[1] == null);
         Assert.True(world.player.ItemSlots[3] == null);
         Assert.All(new[] { 1, 3 }, i => Assert.Equal((null, false), (world.hud.itemSlotIcons[i].sprite, world.hud.itemSlotIcons[i].enabled)));
         Assert.Equal((kills, kills ? 0 : 70), (world.player.isPlayerDead, world.player.health));
+    }
+
+    [Fact]
+    public void A_moon_without_a_day_clock_uses_the_default_settings()
+    {
+        var world = Host.Build();
+        Host.Net.defaultCooldownMin = Host.Net.defaultCooldownMax = 1;
+        Host.Net.defaultGoldMultiplier = 2f;
+        world.Land(2);
+        Assert.True(Host.Handler.isEnabled);
+        Keyboard.current.anyKey.isPressed = true;
+        Assert.True(World.RunUntil(() => Host.Handler.isDuringGame, 5));
+        Assert.True(world.Coins().Sum(c => c.value) >= 1238);
     }
 
     [Fact]
@@ -145,7 +162,7 @@ public class RansomTests
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public void Dying_or_the_ship_phase_during_the_game_resets_everything(bool dies)
+    public void Dying_or_the_ship_phase_during_the_game_or_attack_resets_everything(bool dies)
     {
         var world = Host.Game();
         if (dies) world.player.isPlayerDead = true;
@@ -156,5 +173,14 @@ public class RansomTests
         Assert.Empty(Host.Net.clientsWithRansom);
         Assert.Equal(Color.white, world.map.allPoweredLights[0].color);
         Assert.True(InputSystem.actions.FindAction("SwitchItem").enabled);
+
+        (world.player.isPlayerDead, world.round.inShipPhase) = (false, false);
+        world.Land(0);
+        Assert.True(World.RunUntil(() => Host.Handler.isDuringAttack));
+        if (dies) world.player.isPlayerDead = true;
+        else world.round.inShipPhase = true;
+        World.Run(World.FrameTime);
+        world.entrance.TeleportPlayer();
+        Assert.False(world.player.isInsideFactory);
     }
 }

@@ -96,8 +96,8 @@ namespace RansomLC
             harmony.PatchAll();
 
             // The asset bundle file must sit next to the plugin DLL under this exact name.
-            string sAssemblyLocation = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ransomassets");
-            AssetBundle MainAssetBundle = AssetBundle.LoadFromFile(sAssemblyLocation);
+            string assetBundlePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ransomassets");
+            AssetBundle MainAssetBundle = AssetBundle.LoadFromFile(assetBundlePath);
             RansomHUD = MainAssetBundle.LoadAsset<GameObject>("Assets/LethalCompany/Mods/Ransom/RansomUI.prefab");
 
             Logger.LogInfo($"{RansomHUD.name} Loaded!");
@@ -280,7 +280,7 @@ namespace RansomLC
             }
         }
         [HarmonyPatch(typeof(EntranceTeleport))]
-        class EntranceTeleporte_Patch
+        class EntranceTeleport_Patch
         {
             /// <summary>
             /// On this client, every entrance teleport is blocked while a ransom game or attack is
@@ -304,7 +304,7 @@ namespace RansomLC
                 // This only blocks when __instance is the local player. Other players' calls run
                 // normally.
                 if ((RansomHandler.Instance.isDuringGame || RansomHandler.Instance.isDuringAttack) &&
-                (UnityEngine.Object)__instance == (UnityEngine.Object)GameNetworkManager.Instance.localPlayerController)
+                __instance == GameNetworkManager.Instance.localPlayerController)
                 {
                     return false;
                 }
@@ -317,7 +317,7 @@ namespace RansomLC
                 // This uses the same rule as FinishOpeningEntrance, so the open is blocked at both
                 // start and finish.
                 if ((RansomHandler.Instance.isDuringGame || RansomHandler.Instance.isDuringAttack) &&
-                (UnityEngine.Object)__instance == (UnityEngine.Object)GameNetworkManager.Instance.localPlayerController)
+                __instance == GameNetworkManager.Instance.localPlayerController)
                 {
                     return false;
                 }

@@ -106,8 +106,8 @@ namespace RansomLC
             foreach (var state in defaultLights) state?.Restore();
             // Spawned gold is destroyed here, so coins left uncollected do not stay in the level
             // after a reset.
-            foreach (var state in spawnedGolds) if (state != null) Destroy(state);
-            foreach (var state in hackedSlots) if (state != null) Destroy(state);
+            foreach (var gold in spawnedGolds) if (gold != null) Destroy(gold);
+            foreach (var slot in hackedSlots) if (slot != null) Destroy(slot);
             // Slot borders are restored only after the overlay objects on the slots have been
             // destroyed.
             foreach (var state in defaultSlots) state?.Restore();
@@ -217,8 +217,7 @@ namespace RansomLC
                     // The integer Random.Range excludes its upper bound, so the +1 makes max
                     // reachable. For example, min 60 and max 120 gives a delay of 60 to 120
                     // seconds.
-                    float realTime = Time.realtimeSinceStartup + UnityEngine.Random.Range(min, max + 1);
-                    timeJumpscare = realTime;
+                    timeJumpscare = Time.realtimeSinceStartup + UnityEngine.Random.Range(min, max + 1);
                 }
 
                 // If time has passed, do jumpscare
